@@ -1,0 +1,8 @@
+namespace System.Reactive.Contrib
+{
+    public enum OmittedMessageReason
+    {
+        BoundedCapacity,
+        CompleteAdding
+    }
+}

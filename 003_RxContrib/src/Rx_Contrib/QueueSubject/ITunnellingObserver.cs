@@ -1,0 +1,10 @@
+using System;
+
+namespace System.Reactive.Contrib
+{
+    public interface ITunnellingObserver
+    {
+        int ObserverCount { get; }
+        event EventHandler ObserverCountChanged;
+    }
+}

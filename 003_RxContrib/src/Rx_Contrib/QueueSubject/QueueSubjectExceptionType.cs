@@ -1,0 +1,12 @@
+using System;
+
+namespace System.Reactive.Contrib
+{
+    [Serializable]
+    public enum QueueSubjectExceptionType
+    {
+        InternalEngine,
+        DuringUnsubscribe,
+        QueueAdapter
+    }
+}

@@ -1,0 +1,9 @@
+namespace System.Reactive.Contrib
+{
+    public enum ConcurrentPublicationBehavior
+    {
+        Sync,
+        Async,
+        ASyncPerSubscriber
+    }
+}

@@ -1,0 +1,9 @@
+namespace Privero.Samples
+{
+    public enum SubjectKind
+    {
+        Queue,
+        Replay,
+        Subject
+    }
+}

@@ -1,0 +1,7 @@
+namespace System.Reactive.Contrib.Profile.Contracts
+{
+    public interface ILogAdapter
+    {
+        void Write(string text);
+    }
+}
