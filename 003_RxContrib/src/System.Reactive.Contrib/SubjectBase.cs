@@ -1,12 +1,14 @@
 using System.Diagnostics;
+using System.Reactive.Subjects;
 using System.Security;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace System.Reactive.Contrib
 {
-    public abstract class SubjectBase<T> : Collections.Generic.ISubject<T>
+    public abstract class SubjectBase<T> : ISubject<T>, IDisposable
     {
-        protected readonly Action<OperationException> _operationFailureCallback;
+        protected readonly Action<QueueSubjectInternalException> _operationFailureCallback;
         protected readonly object _syncRoot = new object();
         private readonly ObserverCollection<T> _observers;
         protected bool _isDisposed = false;
@@ -14,10 +16,10 @@ namespace System.Reactive.Contrib
         protected readonly ConcurrentPublicationBehavior _concurrentPublicationBehavior;
 
         protected SubjectBase(ConcurrentPublicationBehavior concurrentPublicationBehavior,
-            Action<OperationException> operationFailureCallback = null)
+            Action<QueueSubjectInternalException> operationFailureCallback = null)
         {
             _concurrentPublicationBehavior = concurrentPublicationBehavior;
-            _observers = new ObserverCollection<T>();
+            _observers = new ObserverCollection<T>(CancellationToken.None);
             _operationFailureCallback = operationFailureCallback;
         }
 
@@ -46,15 +48,15 @@ namespace System.Reactive.Contrib
 
                 Dispose();
 
-                NotifyOperationException(OperationExceptionType.DuringUnsubscribe, "Unsubscribe failure", ex);
+                NotifyOperationException(QueueSubjectExceptionType.DuringUnsubscribe, "Unsubscribe failure", ex);
             }
         }
 
-        protected void NotifyOperationException(OperationExceptionType failureSource, string message, Exception innerException)
+        protected void NotifyOperationException(QueueSubjectExceptionType failureSource, string message, Exception innerException)
         {
             if (_operationFailureCallback != null)
             {
-                var ex = new OperationException(failureSource, message, innerException);
+                var ex = new QueueSubjectInternalException(failureSource, message, innerException);
                 _operationFailureCallback(ex);
             }
         }

@@ -21,7 +21,7 @@ namespace ReactiveQueue.UnitTests
             var safeSubGroups = new List<long>[5];
             var subGroups = new List<long>[5];
 
-            var scheduler = new HistoricalSchedulerEx();
+            var scheduler = new HistoricalScheduler();
 
             var source =
                 Observable.Interval(TimeSpan.FromMinutes(1.0), scheduler).Take(50).Publish().RefCount();
@@ -85,7 +85,7 @@ namespace ReactiveQueue.UnitTests
             var disposeCountSafe = 0;
             var disposeCount = 0;
 
-            var scheduler = new HistoricalSchedulerEx();
+            var scheduler = new HistoricalScheduler();
 
             var source =
                 Observable.Interval(TimeSpan.FromMinutes(1.0), scheduler).Take(25).Publish().RefCount();

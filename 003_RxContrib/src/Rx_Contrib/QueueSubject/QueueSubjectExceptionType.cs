@@ -7,6 +7,7 @@ namespace System.Reactive.Contrib
     {
         InternalEngine,
         DuringUnsubscribe,
-        QueueAdapter
+        QueueAdapter,
+        QueueOverflow
     }
 }

@@ -11,6 +11,13 @@ namespace System.Reactive.Contrib
 
 
         public QueueSubjectInternalException(
+            QueueSubjectExceptionType failureSource,
+            string message) :
+            this(failureSource, message, null)
+        {
+        }
+
+        public QueueSubjectInternalException(
             QueueSubjectExceptionType failureSource, 
             string message, 
             Exception innerException) : 

@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Threading.Tasks.Contrib;
 
 namespace System.Reactive.Contrib
 {
@@ -136,7 +137,7 @@ namespace System.Reactive.Contrib
         {
             return Observable.Defer(() => Observable.Create<T>(obs =>
             {
-                var tskScd = TaskLowPriorityScheduler.Default;
+                var tskScd = TaskLowestPriorityScheduler.Default;
                 var cancelDisp = new CancellationDisposable();
 
                 var sourceSubscriber = instance
@@ -178,6 +179,29 @@ namespace System.Reactive.Contrib
         public static IObservable<T> Unwrap<T>(this IObservable<Task<T>> source)
         {
             return source.SelectMany(t => t.ToObservable());
+        }
+
+        /// <summary>
+        /// Buffers a source whose notifications may come from several threads at once (the source is serialized first).
+        /// </summary>
+        public static IObservable<IList<T>> BufferSafe<T>(this IObservable<T> source, Func<TimeSpan> timeSpan)
+        {
+            return source.Synchronize().Buffer(timeSpan());
+        }
+
+        public static IObservable<IList<T>> BufferSafe<T>(this IObservable<T> source, Func<TimeSpan> timeSpan, int count)
+        {
+            return source.BufferSafe(timeSpan(), count);
+        }
+
+        public static IObservable<IList<T>> BufferSafe<T>(this IObservable<T> source, TimeSpan timeSpan, int count)
+        {
+            return source.Synchronize().Buffer(timeSpan, count);
+        }
+
+        public static IObservable<IList<T>> BufferSafe<T>(this IObservable<T> source, int count)
+        {
+            return source.Synchronize().Buffer(count);
         }
     }
 }

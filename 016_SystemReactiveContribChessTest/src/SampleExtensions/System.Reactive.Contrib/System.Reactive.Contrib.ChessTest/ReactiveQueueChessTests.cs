@@ -13,12 +13,11 @@ namespace System.Reactive.Contrib.ChessTest
     {
         [TestProperty("ChessDebug", "true")]
         [TestMethod]
-        [HostType("Chess")]
         public void Enqueue_WithSubscribers_PushesValues()
         {
             var observerMock = new Mock<IObserver<int>>();
 
-            var rxQueue = ReactiveQueue<int>.CreateConcurrentQueue(false);
+            var rxQueue = QueueSubject<int>.Create(RxQueueBehaviors.None);
             try
             {
                 Parallel.Invoke(

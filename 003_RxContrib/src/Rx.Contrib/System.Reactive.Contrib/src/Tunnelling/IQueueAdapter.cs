@@ -3,15 +3,6 @@ using System.Threading;
 
 namespace System.Reactive.Contrib
 {
-    internal interface IQueueAdapter<T>
-    {
-        bool IsEmpty { get; }
-
-        void Enqueue(T item);
-
-        bool TryTake(out RxQueueItem<T> item);
-    }
-
     internal class ProducerConsumerCollectionAdapter<T> : IQueueAdapter<T>, IDisposable
     {
         private readonly IProducerConsumerCollection<RxQueueItem<T>> _collection;

@@ -1,0 +1,7 @@
+namespace System.Reactive.Contrib
+{
+    internal interface IObserversSnapshotProvider<T>
+    {
+        IObserver<T>[] TakeSnapshot();
+    }
+}
