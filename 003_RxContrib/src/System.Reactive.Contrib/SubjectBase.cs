@@ -12,6 +12,7 @@ namespace System.Reactive.Contrib
         protected readonly object _syncRoot = new object();
         private readonly ObserverCollection<T> _observers;
         protected bool _isDisposed = false;
+        protected bool _enforceWeakSubscription = false;
         protected Exception _error;
         protected readonly ConcurrentPublicationBehavior _concurrentPublicationBehavior;
 
@@ -158,7 +159,7 @@ namespace System.Reactive.Contrib
 
         public IDisposable Subscribe(IObserver<T> observer)
         {
-            return Subscribe(observer, false);
+            return Subscribe(observer, _enforceWeakSubscription);
         }
 
         private IDisposable Subscribe(IObserver<T> observer, bool useWeekSubscription)

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Reactive.Contrib.Helpers;
 using System.Threading;
+using System.Threading.Tasks.Contrib;
 
 namespace System.Reactive.Contrib
 {
@@ -8,23 +10,37 @@ namespace System.Reactive.Contrib
     /// publish them to the observers. Values enqueued before the first observer wait for one.
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    public class QueueSubject<T> : SubjectBase<T>
+    public class QueueSubject<T> : SubjectBase<T>, IQueuePoolMember
     {
         private const int BATCH_SIZE = 100;
         private const int DRAIN_CHECK_MILLISECONDS = 10;
         private readonly IQueueAdapter<T> _queue;
         private readonly RxQueueBehaviors _behaviors;
+        private readonly string _name;
+        private readonly Guid _id = Guid.NewGuid();
+        private readonly object _dequeueLock = new object();
         private readonly ManualResetEventSlim _syncWhenItemAdded = new ManualResetEventSlim(false);
         private readonly ManualResetEventSlim _syncWhenDrained = new ManualResetEventSlim(false);
         private int _workingCount;
+        private int _publishingCount;
         private volatile bool _addingCompleted;
 
         private QueueSubject(IProducerConsumerCollection<RxQueueItem<T>> collection,
             RxQueueBehaviors behaviors, int degreeOfParallelism, string name)
-            : base(ConcurrentPublicationBehavior.Sync)
+            : base(Has(behaviors, RxQueueBehaviors.PublishAsync)
+                ? ConcurrentPublicationBehavior.ASyncPerSubscriber
+                : ConcurrentPublicationBehavior.Sync)
         {
             _behaviors = behaviors;
+            _name = name;
+            _enforceWeakSubscription = Has(behaviors, RxQueueBehaviors.EnforceWeakSubscription);
             _queue = new ProducerConsumerCollectionAdapter<T>(collection, behaviors, name);
+
+            if (Has(behaviors, RxQueueBehaviors.UseDequeuePool))
+            {
+                QueuePool.Register(this);
+                return;
+            }
 
             var workers = DequeueOnLowPriority ? 1 : Math.Max(1, degreeOfParallelism);
             for (var i = 0; i < workers; i++)
@@ -43,7 +59,10 @@ namespace System.Reactive.Contrib
         public static QueueSubject<T> Create(RxQueueBehaviors behaviors, int degreeOfParallelism = 1,
             string name = null, int boundedCapacity = 0)
         {
-            return Create(new ConcurrentQueue<RxQueueItem<T>>(), behaviors, degreeOfParallelism, name);
+            var collection = boundedCapacity > 0
+                ? new RecentConccurentQueue<RxQueueItem<T>>(boundedCapacity)
+                : (IProducerConsumerCollection<RxQueueItem<T>>)new ConcurrentQueue<RxQueueItem<T>>();
+            return Create(collection, behaviors, degreeOfParallelism, name);
         }
 
         public static QueueSubject<T> Create(IProducerConsumerCollection<RxQueueItem<T>> collection,
@@ -54,14 +73,14 @@ namespace System.Reactive.Contrib
 
         #endregion
 
-        public bool DequeueOnLowPriority
+        private static bool Has(RxQueueBehaviors behaviors, RxQueueBehaviors behavior)
         {
-            get { return (_behaviors & RxQueueBehaviors.DequeueOnLowPriority) != 0; }
+            return (behaviors & behavior) == behavior;
         }
 
-        public bool AddingCompleted
+        private bool DequeueOnLowPriority
         {
-            get { return _addingCompleted; }
+            get { return Has(_behaviors, RxQueueBehaviors.DequeueOnLowPriority); }
         }
 
         private bool IsDrained
@@ -85,7 +104,7 @@ namespace System.Reactive.Contrib
         public void CompleteAdding()
         {
             _addingCompleted = true;
-            _syncWhenItemAdded.Set();
+            SignalWork();
         }
 
         /// <summary>
@@ -124,9 +143,23 @@ namespace System.Reactive.Contrib
 
         /// <summary>
         /// Publishes up to batchSize values; once the queue is drained after CompleteAdding, completes.
+        /// Unless ConcurrentWorkers is set, the workers take turns: observers are called from one thread at a time.
         /// </summary>
         /// <returns>Whether any value was taken.</returns>
-        public bool TryDequeueBatch(int batchSize, out int count)
+        private bool TryDequeueBatch(int batchSize, out int count)
+        {
+            if (Has(_behaviors, RxQueueBehaviors.ConcurrentWorkers))
+            {
+                return DequeueBatch(batchSize, out count);
+            }
+
+            lock (_dequeueLock)
+            {
+                return DequeueBatch(batchSize, out count);
+            }
+        }
+
+        private bool DequeueBatch(int batchSize, out int count)
         {
             count = 0;
             Interlocked.Increment(ref _workingCount);
@@ -136,7 +169,10 @@ namespace System.Reactive.Contrib
                 while (count < batchSize && !_isDisposed && ObserverCount != 0 && _queue.TryTake(out item))
                 {
                     count++;
-                    PublishItem(item);
+                    if (Has(_behaviors, RxQueueBehaviors.RaceConditionDetector))
+                        DetectRace(item);
+                    else
+                        PublishItem(item);
                 }
             }
             finally
@@ -154,6 +190,25 @@ namespace System.Reactive.Contrib
                 }
             }
             return count != 0;
+        }
+
+        /// <summary>
+        /// Reports observers being called from several threads at once.
+        /// </summary>
+        private void DetectRace(RxQueueItem<T> item)
+        {
+            if (Interlocked.Increment(ref _publishingCount) > 1)
+            {
+                TraceSourceHelper.Error("QueueSubject '{0}': race condition, observers are called from several threads at once", _name);
+            }
+            try
+            {
+                PublishItem(item);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _publishingCount);
+            }
         }
 
         private void PublishItem(RxQueueItem<T> item)
@@ -187,23 +242,44 @@ namespace System.Reactive.Contrib
             }
         }
 
+        private void SignalWork()
+        {
+            if (Has(_behaviors, RxQueueBehaviors.UseDequeuePool))
+                QueuePool.Signal(this);
+            else if (!_syncWhenItemAdded.IsSet)
+                _syncWhenItemAdded.Set();
+        }
+
         protected override void OnNextOccurs(T value)
         {
-            _queue.Enqueue(value);
-            if (!_syncWhenItemAdded.IsSet)
+            if (_addingCompleted)
             {
-                _syncWhenItemAdded.Set();
+                if (Has(_behaviors, RxQueueBehaviors.ThrowIfAddedAfterCompleteAdding))
+                    throw new InvalidOperationException("Value added after CompleteAdding");
+                return;
             }
+
+            _queue.Enqueue(value);
+            SignalWork();
+        }
+
+        protected override void OnSubscribe(IObserver<T> observer)
+        {
+            SignalWork();
         }
 
         protected override void OnCompletedOccurs()
         {
-            CompleteAdding();
+            if (!Has(_behaviors, RxQueueBehaviors.SwallowOnComplete))
+                CompleteAdding();
         }
 
         protected override void OnErrorOccurs(Exception error)
         {
-            CompleteAdding();
+            if (Has(_behaviors, RxQueueBehaviors.SwallowOnError))
+                _error = null;
+            else
+                CompleteAdding();
         }
 
         protected override void OnDispose(bool disposing)
@@ -212,5 +288,39 @@ namespace System.Reactive.Contrib
             _syncWhenDrained.Set();
             _queue.Dispose();
         }
+
+        #region IQueuePoolMember
+
+        Guid IQueuePoolMember.Id
+        {
+            get { return _id; }
+        }
+
+        bool IQueuePoolMember.IsEmpty
+        {
+            get { return _queue.IsEmpty; }
+        }
+
+        bool IQueuePoolMember.TryDequeueBatch(int batchSize, out int count)
+        {
+            return TryDequeueBatch(batchSize, out count);
+        }
+
+        bool IQueuePoolMember.DequeueOnLowPriority
+        {
+            get { return DequeueOnLowPriority; }
+        }
+
+        bool IQueuePoolMember.AddingCompleted
+        {
+            get { return _addingCompleted; }
+        }
+
+        bool IQueuePoolMember.Disposed
+        {
+            get { return _isDisposed; }
+        }
+
+        #endregion
     }
 }

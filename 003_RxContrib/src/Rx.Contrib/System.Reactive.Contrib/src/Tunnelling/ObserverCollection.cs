@@ -124,6 +124,7 @@ namespace System.Reactive.Contrib
                     }
 
                     _observers.Remove(observer);
+                    _count = NO_COUNT;
                     CreateSnapshot();
                 }
                 catch (Exception)
