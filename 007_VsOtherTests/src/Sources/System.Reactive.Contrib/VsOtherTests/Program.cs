@@ -19,8 +19,15 @@ namespace Privero.Samples
 
         static void Main(string[] args)
         {
-            Console.WindowWidth = 50;
-            Console.BufferWidth = 50;
+            try
+            {
+                Console.WindowWidth = 50;
+                Console.BufferWidth = 50;
+            }
+            catch (NotSupportedException)
+            {
+                // the console (Mono on a terminal) cannot be resized
+            }
             char c = 'q';
 
             do
