@@ -124,10 +124,14 @@ namespace CCR1
             if (_processed % 10000 != 0)
                 return;
 
-            foreach (var perf in _perfs)
+            // Mono's PerformanceCounter gives NaN when it is sampled from several threads at once
+            lock (_perfs)
             {
-                var c = Convert.ToInt32(perf.NextValue());
-                _cpuUsages.Enqueue(c);
+                foreach (var perf in _perfs)
+                {
+                    var c = Convert.ToInt32(perf.NextValue());
+                    _cpuUsages.Enqueue(c);
+                }
             }
         }
 
