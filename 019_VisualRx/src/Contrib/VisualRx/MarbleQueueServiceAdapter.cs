@@ -1,4 +1,4 @@
-using RxVisual.Contracts;
+using System.Reactive.Contrib.Profile.Contracts;
 using System.Collections.Concurrent;
 using System.ServiceModel;
 

@@ -4,7 +4,8 @@ using System.Reactive.Linq;
 using System.Diagnostics;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition;
-using RxVisual.Contracts;
+using System.Reactive.Contrib.Profile.Contracts;
+using System.Threading;
 
 namespace RxVisual.Contrib
 {
@@ -28,6 +29,8 @@ namespace RxVisual.Contrib
             _color = color;
             _keyworkds = keywords;
 
+            // the exported loggers (DefaultLogger); the adapter is set below
+            new CompositionContainer(new TypeCatalog(typeof(DefaultLogger))).SatisfyImportsOnce(this);
             Adapters = new[] { new MarbleQueueServiceAdapter() };
         }
 
@@ -44,17 +47,17 @@ namespace RxVisual.Contrib
 
         public void PublishOnNext(T value)
         {
-            var marble = MarbleNext.Create(_name, _convertToValue(value));
+            var marble = MarbleNext.Create(_name, value, (item, m) => _convertToValue(item), ProfileClock.Elapsed, ProfileClock.NextSequence);
             Publish(marble);
         }
         public void PublishComplete()
         {
-            var marble = MarbleComplete.Create(_name);
+            var marble = MarbleComplete.Create(_name, ProfileClock.Elapsed, ProfileClock.NextSequence);
             Publish(marble);
         }
         public void PublishError(Exception ex)
         {
-            var marble = MarbleError.Create(_name, ex);
+            var marble = MarbleError.Create(_name, ex, ProfileClock.Elapsed, ProfileClock.NextSequence);
             Publish(marble);
         }
 
@@ -97,6 +100,25 @@ namespace RxVisual.Contrib
             {
                 Debug.WriteLine(text);
             }
+        }
+    }
+
+    /// <summary>
+    /// What every marble carries: its offset (time since the profiler started) and a growing sequence number.
+    /// </summary>
+    internal static class ProfileClock
+    {
+        private static readonly Stopwatch s_elapsed = Stopwatch.StartNew();
+        private static int s_sequence;
+
+        public static TimeSpan Elapsed()
+        {
+            return s_elapsed.Elapsed;
+        }
+
+        public static int NextSequence()
+        {
+            return Interlocked.Increment(ref s_sequence);
         }
     }
 

@@ -1,21 +1,17 @@
 namespace Privero.Samples
 {
     using System;
-    using System.Reactive.Contrib.Profiling;
-    using System.Reactive.Contrib.Profiling.Contracts;
-    using System.Reactive.Contrib.Profiling.Proxies;
     using System.Reactive.Linq;
+    using RxVisual.Contrib;
 
     class Program
     {
         static void Main(string[] args)
         {
-            var task = ProfileSettings.Initialize(ProfileWcfDiscoveryProxy.Create());
-			task.Wait();
 			var observable = Program
                 .StockProvider()
 				.Buffer(2, 1)
-                .Profile("Stock", ProfileOptions.Observable)
+                .Profile("Stock")
                 .Subscribe(_ => Console.Write("."));
 
             Console.ReadKey();
