@@ -1,5 +1,7 @@
 using System;
-using System.Concurrency;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Linq;
 using System.Threading;
 using Moq;
@@ -51,8 +53,8 @@ namespace ProduceStream
 
 
             var observer = new Mock<IObserver<TailingProducer<Tuple<int, string>, int>>>();
-            var so = new Subject<Tuple<int, string>>(Scheduler.Immediate);
-            var si = new Subject<int>(Scheduler.Immediate);
+            var so = new Subject<Tuple<int, string>>();
+            var si = new Subject<int>();
             var result = so.Profile("Tailing Input Target", null, "#FFFF0000", new[] { "Tailing" }).Track((tailing, item) => true, tailing => false, Scheduler.Immediate, PublishThresholdStrategyTuple, si.Profile("Tailing Input Items", null, "#FFFF0000", new[] { "Tailing" }));
             result.Profile("Tailing Result", null, "#FFFF0000", new[] { "Tailing" })
                 .Subscribe(observer.Object);
