@@ -61,6 +61,14 @@ namespace ReactiveQueue.UnitTests
         }
 
         [TestMethod]
+        public void Profile_PassesTheValuesOnWhenNoViewerListens()
+        {
+            var values = Observable.Range(1, 3).Profile("Unheard").ToList().Wait();
+
+            CollectionAssert.AreEqual(new[] { 1, 2, 3 }, values.ToArray());
+        }
+
+        [TestMethod]
         public void Marbles_SurviveADataContractRoundTrip()
         {
             var sequence = 0;

@@ -91,6 +91,71 @@ namespace ReactiveQueue.UnitTests
         }
 
         [TestMethod]
+        public void CompleteAdding_CompletesAfterTheQueuedValuesAndDropsOrRefusesLaterOnes()
+        {
+            var received = new List<int>();
+            var completed = new ManualResetEventSlim();
+            var sut = QueueSubject<int>.Create(RxQueueBehaviors.None);
+            sut.Enqueue(1);
+            sut.CompleteAdding();
+            sut.Enqueue(2);
+            sut.Subscribe(received.Add, completed.Set);
+
+            Assert.IsTrue(completed.Wait(5000));
+            CollectionAssert.AreEqual(new[] { 1 }, received);
+
+            using (var refusing = QueueSubject<int>.Create(RxQueueBehaviors.ThrowIfAddedAfterCompleteAdding))
+            {
+                refusing.CompleteAdding();
+                Assert.ThrowsException<InvalidOperationException>(() => refusing.Enqueue(1));
+            }
+        }
+
+        [TestMethod]
+        public void SwallowFlags_IgnoreIncomingOnErrorAndOnCompleted()
+        {
+            var received = new List<int>();
+            Exception error = null;
+            using (var sut = QueueSubject<int>.Create(RxQueueBehaviors.SwallowOnError | RxQueueBehaviors.SwallowOnComplete))
+            {
+                sut.Subscribe(received.Add, ex => error = ex);
+                ((IObserver<int>)sut).OnError(new Exception("swallowed"));
+                ((IObserver<int>)sut).OnCompleted();
+                sut.Enqueue(1);
+                sut.WaitWhileWorking();
+            }
+            CollectionAssert.AreEqual(new[] { 1 }, received);
+            Assert.IsNull(error);
+        }
+
+        [TestMethod]
+        public void Workers_CallObserversConcurrentlyOnlyWithConcurrentWorkers()
+        {
+            Assert.AreEqual(0, CountOverlappingCalls(RxQueueBehaviors.None));
+            Assert.AreNotEqual(0, CountOverlappingCalls(RxQueueBehaviors.ConcurrentWorkers));
+        }
+
+        private static int CountOverlappingCalls(RxQueueBehaviors behaviors)
+        {
+            var inside = 0;
+            var overlaps = 0;
+            using (var sut = QueueSubject<int>.Create(behaviors, 4, "", 0))
+            {
+                sut.Subscribe(_ =>
+                {
+                    if (Interlocked.Increment(ref inside) > 1)
+                        Interlocked.Increment(ref overlaps);
+                    Thread.Sleep(1);
+                    Interlocked.Decrement(ref inside);
+                });
+                for (var i = 0; i < 200; i++)
+                    sut.Enqueue(i);
+                sut.WaitWhileWorking();
+            }
+            return overlaps;
+        }
+
+        [TestMethod]
         public void FailingObserver_OtherObserversGetItsError()
         {
             var failure = new InvalidOperationException("observer failed");
