@@ -32,7 +32,7 @@ namespace System.Reactive.Contrib
         }
 
         /// <summary>
-        /// Tells the pool that the member has work (values, a first observer, completion or disposal).
+        /// Tells the pool that the member has work (values, a first observer or completion).
         /// </summary>
         public static void Signal(IQueuePoolMember member)
         {
