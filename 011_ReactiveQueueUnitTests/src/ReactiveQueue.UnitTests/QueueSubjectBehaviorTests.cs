@@ -91,6 +91,17 @@ namespace ReactiveQueue.UnitTests
         }
 
         [TestMethod]
+        public void Dispose_LeavesNoObservers()
+        {
+            var sut = QueueSubject<int>.Create(RxQueueBehaviors.None);
+            sut.Subscribe(_ => { });
+            Assert.AreEqual(1, sut.ObserverCount);
+
+            sut.Dispose();
+            Assert.AreEqual(0, sut.ObserverCount);
+        }
+
+        [TestMethod]
         public void CompleteAdding_CompletesAfterTheQueuedValuesAndDropsOrRefusesLaterOnes()
         {
             var received = new List<int>();

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace System.Reactive.Contrib
 {
-    internal class ObserverCollection<T> : IEnumerable<T>, IDisposable, IObserversSnapshotProvider<T>
+    internal class ObserverCollection<T> : IEnumerable<IObserver<T>>, IDisposable, IObserversSnapshotProvider<T>
     {
         private bool _isDisposed;
         private readonly object _syncRoot = new object();
@@ -61,7 +61,7 @@ namespace System.Reactive.Contrib
 
         public bool IsEmpty
         {
-            get { return _count <= 0; }
+            get { return Count <= 0; }
         }
 
         public void WaitIfNoSubscribersRegistered()
@@ -193,9 +193,9 @@ namespace System.Reactive.Contrib
 
         #region Implementation of all flavours of IEnumerable
 
-        IEnumerator<T> IEnumerable<T>.GetEnumerator()
+        IEnumerator<IObserver<T>> IEnumerable<IObserver<T>>.GetEnumerator()
         {
-            return ((IEnumerable<T>)_observers).GetEnumerator();
+            return _observers.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -225,6 +225,8 @@ namespace System.Reactive.Contrib
                 }
                 _tunnelling.Clear();
                 _observers.Clear();
+                _count = NO_COUNT;
+                CreateSnapshot();
             }
 
             _syncNoSubscriberEvent.Set();
