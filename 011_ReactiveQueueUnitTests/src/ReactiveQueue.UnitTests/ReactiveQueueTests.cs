@@ -77,7 +77,7 @@ namespace ReactiveQueue.UnitTests
         {
             var sync = new ManualResetEvent(false);
             var queue = new ConcurrentQueue<Tuple<ThreadPriority, int, NotificationKind>>();
-            var xs = QueueSubject<int>.Create(RxQueueBehaviors.LowInitialPriority, 1, "", 0);
+            using var xs = QueueSubject<int>.Create(RxQueueBehaviors.LowInitialPriority, 1, "", 0);
 
             xs.Subscribe(_ =>
             {

@@ -39,7 +39,7 @@ namespace ReactiveQueue.UnitTests
             queue.Dispose();
 
             foreach (var value in results)
-                Assert.IsTrue((value.Count <= 6) || (!(value.Count < 4)));
+                Assert.IsTrue((value.Count <= 6) && (!(value.Count < 4)));
         }
 
         [TestMethod]
@@ -58,8 +58,9 @@ namespace ReactiveQueue.UnitTests
             evt.WaitOne();
             disp.Dispose();
 
-            foreach (var value in results)
-                Assert.IsTrue((value.Count <= 6) || (!(value.Count < 4)));
+            // the last buffer holds what remained when the source completed
+            foreach (var value in results.Take(results.Count - 1))
+                Assert.IsTrue((value.Count <= 6) && (!(value.Count < 4)));
         }
 
         [TestMethod]
@@ -78,9 +79,9 @@ namespace ReactiveQueue.UnitTests
             evt.WaitOne();
             disp.Dispose();
 
-            // Test
-            foreach (var value in results)
-                Assert.IsTrue((value.Count <= 4) || (!(value.Count < 2)));
+            // Test (the last buffer holds what remained when the source completed)
+            foreach (var value in results.Take(results.Count - 1))
+                Assert.IsTrue((value.Count <= 4) && (!(value.Count < 2)));
         }
 
         [TestMethod]
