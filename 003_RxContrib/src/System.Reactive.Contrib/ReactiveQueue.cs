@@ -27,7 +27,7 @@ namespace System.Reactive.Contrib
         private int _enqueueYieldCount = 0;
         private ManualResetEventSlim _syncWhileWorkingHandle = new ManualResetEventSlim(false);
         private ReactiveQueue(IQueueAdapter<T> queue, ConcurrentPublicationBehavior concurrentPublicationBehavior,
-            Action<OperationException> operationFailureCallback = null)
+            Action<QueueSubjectInternalException> operationFailureCallback = null)
             :base(concurrentPublicationBehavior, operationFailureCallback)
         {
             _queue = queue;
@@ -41,7 +41,7 @@ namespace System.Reactive.Contrib
         /// you can use ASyncPerSubscriber. 
         /// </summary>
         public static ReactiveQueue<T> CreateConcurrentQueue(ConcurrentPublicationBehavior concurrentPublicationBehavior = ConcurrentPublicationBehavior.Sync,
-            Action<OperationException> operationFailureCallback = null)
+            Action<QueueSubjectInternalException> operationFailureCallback = null)
         {
             return Create(new ConcurrentQueueAdapter<T>(), concurrentPublicationBehavior, operationFailureCallback);
         }
@@ -54,7 +54,7 @@ namespace System.Reactive.Contrib
         /// </summary>
         public static ReactiveQueue<T> Create(IQueueAdapter<T> queue,
             ConcurrentPublicationBehavior concurrentPublicationBehavior = ConcurrentPublicationBehavior.Sync,
-            Action<OperationException> operationFailureCallback = null)
+            Action<QueueSubjectInternalException> operationFailureCallback = null)
         {
             return new ReactiveQueue<T>(queue, concurrentPublicationBehavior, operationFailureCallback);
         }
@@ -107,7 +107,7 @@ namespace System.Reactive.Contrib
 
                 Dispose();
 
-                NotifyOperationException(OperationExceptionType.QueueAdapter, "Dequeue failure", ex);
+                NotifyOperationException(QueueSubjectExceptionType.QueueAdapter, "Dequeue failure", ex);
             }
         }
 
@@ -116,7 +116,9 @@ namespace System.Reactive.Contrib
             try
             {
                 if (_concurrentPublicationBehavior == ConcurrentPublicationBehavior.Async)
-                    Task.Factory.StartNew(@val => AtomicPublish((T) @val), value);
+                    Task.Factory.StartNew(@val => AtomicPublish((T) @val), value)
+                        .ContinueWith(tsk => NotifyOperationException(QueueSubjectExceptionType.InternalEngine, "Publish failure", tsk.Exception.InnerException),
+                            TaskContinuationOptions.OnlyOnFaulted);
                 else
                     AtomicPublish(value);
             }
@@ -133,7 +135,7 @@ namespace System.Reactive.Contrib
 
                 Dispose();
 
-                NotifyOperationException(OperationExceptionType.InternalEngine, "Publish failure", ex);
+                NotifyOperationException(QueueSubjectExceptionType.InternalEngine, "Publish failure", ex);
             }
         }
         
@@ -164,8 +166,8 @@ namespace System.Reactive.Contrib
 
         protected override void OnNextOccurs(T value)
         {
-            _queue.Enqueue(value);
             _syncWhileWorkingHandle.Reset();
+            _queue.Enqueue(value);
             if (_enqueueYieldCount < YIELD_AFTER_ENQUEUE)
                 Interlocked.Increment(ref _enqueueYieldCount);
             else

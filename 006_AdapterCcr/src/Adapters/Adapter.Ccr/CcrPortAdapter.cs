@@ -67,6 +67,7 @@ namespace System.Reactive.Contrib.Ccr
             if (!_isDisposed)
             {
                 _dispatcherQueue.Dispose();
+                _dispatcherQueue.Dispatcher.Dispose();
                 _isDisposed = true;
             }
         }
