@@ -85,6 +85,7 @@ namespace CCR1
         static void MeasureCCR_Cpu()
         {
             GC.Collect();
+            _cpuUsages = new ConcurrentQueue<int>();
             var s = new Stopwatch();
             s.Start();
             RunCCR(() => CalcCpu());
