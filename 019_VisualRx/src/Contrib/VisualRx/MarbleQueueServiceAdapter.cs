@@ -16,6 +16,12 @@ namespace RxVisual
 
         public void Send(MarbleBase item)
         {
+            // a faulted client fails every call: a new one takes its place
+            if (_proxy.State == CommunicationState.Faulted)
+            {
+                _proxy.Abort();
+                _proxy = new QueueFactory();
+            }
             _proxy.Send(item);
         }
 
