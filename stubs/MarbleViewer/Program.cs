@@ -1,4 +1,4 @@
-// Stand-in for the marble viewer (a WPF program that is in no part): hosts IMarbleAdapter over
+// Stand-in for the marble viewer (a WPF program that is not in this project): hosts IMarbleAdapter over
 // BasicHttpBinding at the address in App.config and prints one line per marble it receives.
 using System;
 using System.Reactive.Contrib.Profile.Contracts;

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Ccr.Core (the Concurrency and Coordination Runtime), which no registry serves:
-// only the members that 009_CCR calls, doing the real work.
+// only the members that the CCR sample calls, doing the real work.
 using System;
 
 namespace Microsoft.Ccr.Core
