@@ -17,11 +17,11 @@ namespace System.Reactive.Contrib
         private int _count = NO_COUNT;
         const int NO_COUNT = -1;
 
-        private CancellationToken _cancelTocken;
+        private CancellationToken _cancelToken;
 
-        public ObserverCollection(CancellationToken cancelTocken)
+        public ObserverCollection(CancellationToken cancelToken)
         {
-            _cancelTocken = cancelTocken;
+            _cancelToken = cancelToken;
         }
 
         public int Count
@@ -68,7 +68,7 @@ namespace System.Reactive.Contrib
         {
             try
             {
-                _syncNoSubscriberEvent.Wait(_cancelTocken);
+                _syncNoSubscriberEvent.Wait(_cancelToken);
             }
             catch (OperationCanceledException)
             {

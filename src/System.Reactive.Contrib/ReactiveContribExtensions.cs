@@ -137,7 +137,7 @@ namespace System.Reactive.Contrib
         {
             return Observable.Defer(() => Observable.Create<T>(obs =>
             {
-                var tskScd = TaskLowestPriorityScheduler.Default;
+                var scheduler = TaskLowestPriorityScheduler.Default;
                 var cancelDisp = new CancellationDisposable();
 
                 var sourceSubscriber = instance
@@ -146,7 +146,7 @@ namespace System.Reactive.Contrib
                             Task.Factory.StartNew(() => obs.OnNext(item),
                                 cancelDisp.Token,
                                 TaskCreationOptions.LongRunning,
-                                tskScd)
+                                scheduler)
                                 .ContinueWith(
                                     tsk =>
                                         TraceSourceHelper.Error("ObserveOnLowest failed (OnNext): {0}", tsk.Exception),
@@ -156,7 +156,7 @@ namespace System.Reactive.Contrib
                             Task.Factory.StartNew(() => obs.OnError(ex),
                                 cancelDisp.Token,
                                 TaskCreationOptions.LongRunning,
-                                tskScd)
+                                scheduler)
                                 .ContinueWith(tsk =>
                                     TraceSourceHelper.Error("ObserveOnLowest failed (OnError): {0}", tsk.Exception),
                                     TaskContinuationOptions.OnlyOnFaulted);
@@ -166,7 +166,7 @@ namespace System.Reactive.Contrib
                             Task.Factory.StartNew(() => obs.OnCompleted(),
                                 cancelDisp.Token,
                                 TaskCreationOptions.LongRunning,
-                                tskScd)
+                                scheduler)
                                 .ContinueWith(tsk =>
                                     TraceSourceHelper.Error("ObserveOnLowest failed (OnCompleted): {0}", tsk.Exception),
                                     TaskContinuationOptions.OnlyOnFaulted);

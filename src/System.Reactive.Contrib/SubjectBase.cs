@@ -162,9 +162,9 @@ namespace System.Reactive.Contrib
             return Subscribe(observer, _enforceWeakSubscription);
         }
 
-        private IDisposable Subscribe(IObserver<T> observer, bool useWeekSubscription)
+        private IDisposable Subscribe(IObserver<T> observer, bool useWeakSubscription)
         {
-            if (useWeekSubscription)
+            if (useWeakSubscription)
                 observer = new WeakObserver<T>(observer, UnsubscribeCallback);
 
             var disposable = new UnsubscribeDisposable<T>(observer, UnsubscribeCallback);

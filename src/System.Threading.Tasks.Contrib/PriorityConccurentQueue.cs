@@ -13,7 +13,7 @@ namespace System.Threading.Tasks.Contrib
 
         public PriorityConccurentQueue()
         {
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < _queues.Length; i++)
             {
                 _queues[i] = new ConcurrentQueue<T>();
             }
@@ -30,7 +30,7 @@ namespace System.Threading.Tasks.Contrib
         {
             var retval = new List<T>();
 
-            for (var i = 5 - 1; i >= 0; i--)
+            for (var i = _queues.Length - 1; i >= 0; i--)
             {
                 retval.AddRange(_queues[i]);
             }
@@ -52,7 +52,7 @@ namespace System.Threading.Tasks.Contrib
 
         public bool TryTake(out T item)
         {
-            for (var i = 5 - 1; i >= 0; i--)
+            for (var i = _queues.Length - 1; i >= 0; i--)
             {
                 if (_queues[i].TryTake(out item))
                 {

@@ -10,11 +10,11 @@ namespace System.Threading.Tasks.Contrib
     {
         private readonly ConcurrentQueue<T> _innerQueue = new ConcurrentQueue<T>();
 
-        private readonly int _bfferSize;
+        private readonly int _bufferSize;
 
-        public RecentConccurentQueue(int bfferSize)
+        public RecentConccurentQueue(int bufferSize)
         {
-            _bfferSize = bfferSize;
+            _bufferSize = bufferSize;
         }
 
         public void Enqueue(T item)
@@ -48,9 +48,9 @@ namespace System.Threading.Tasks.Contrib
             var retval = ((IProducerConsumerCollection<T>)_innerQueue).TryAdd(item);
             if (retval)
             {
-                var oldCount = Interlocked.Increment(ref _count);
+                var count = Interlocked.Increment(ref _count);
                 T r;
-                if (oldCount > _bfferSize && _innerQueue.TryDequeue(out r))
+                if (count > _bufferSize && _innerQueue.TryDequeue(out r))
                 {
                     Interlocked.Decrement(ref _count);
                 }

@@ -18,7 +18,7 @@ namespace System.Threading.Tasks.Contrib
         /// <summary>
         /// The thread all tasks will run under
         /// </summary>
-        private readonly Thread _trd;
+        private readonly Thread _thread;
 
         /// <summary>
         /// The set of tasks this scheduler has been assigned
@@ -29,11 +29,11 @@ namespace System.Threading.Tasks.Contrib
 
         public TaskLowestPriorityScheduler()
         {
-            _trd = new Thread(ScheduleTasks);
-            _trd.Name = DEFAULT_THREAD_NAME;
-            _trd.IsBackground = true;
-            _trd.Priority = DEFAULT_PRIORITY;
-            _trd.Start();
+            _thread = new Thread(ScheduleTasks);
+            _thread.Name = DEFAULT_THREAD_NAME;
+            _thread.IsBackground = true;
+            _thread.Priority = DEFAULT_PRIORITY;
+            _thread.Start();
             
         }
 
