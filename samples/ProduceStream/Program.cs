@@ -7,7 +7,7 @@ using System.Threading;
 using Moq;
 using RxVisual.Contrib;
 using TailingPOC;
-using TarkingExtensions = TailingPOC.TarkingExtensions;
+using TrackingExtensions = TailingPOC.TrackingExtensions;
 
 namespace ProduceStream
 {

@@ -8,14 +8,14 @@ namespace Privero.Samples
     {
         static void Main(string[] args)
         {
-			var observable = Program
+			var subscription = Program
                 .StockProvider()
 				.Buffer(2, 1)
                 .Profile("Stock")
                 .Subscribe(_ => Console.Write("."));
 
             Console.ReadKey();
-            GC.KeepAlive(observable);
+            GC.KeepAlive(subscription);
         }
 
         public static IObservable<double> StockProvider()

@@ -13,7 +13,7 @@ namespace RxVisual.Contrib
     {
         private readonly string _name;
         private readonly string _color;
-        private readonly string[] _keyworkds;
+        private readonly string[] _keywords;
         private readonly Func<T, string> _convertToValue;
         [ImportMany]
         private IEnumerable<IMarbleAdapter> Adapters { get; set; }
@@ -27,7 +27,7 @@ namespace RxVisual.Contrib
             _name = name;
             _convertToValue = convertToValue;
             _color = color;
-            _keyworkds = keywords;
+            _keywords = keywords;
 
             // the exported loggers (DefaultLogger); the adapter is set below
             new CompositionContainer(new TypeCatalog(typeof(DefaultLogger))).SatisfyImportsOnce(this);
@@ -64,7 +64,7 @@ namespace RxVisual.Contrib
         public void Publish(MarbleBase item)
         {
             item.Color = _color;
-            item.Keywords = _keyworkds;
+            item.Keywords = _keywords;
             foreach (var adapter in Adapters)
             {
 
@@ -146,8 +146,7 @@ namespace RxVisual.Contrib
                               string[] keywords = null)
         {
             var profiler = new ProfileOperator<T>(name, convertToValue, color, keywords);
-            var obs = profiler.AttachTo(instance);
-            return obs;
+            return profiler.AttachTo(instance);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 
 namespace TailingPOC
 {
-    public static class TarkingExtensions
+    public static class TrackingExtensions
     {
         /// <summary>
         /// For each target that arrives, a producer tails the items: each item for which itemPredicate holds
