@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
-namespace CCR1
+namespace CCR
 {
     internal class Program
     {
@@ -153,10 +153,10 @@ namespace CCR1
             {
                 var d = new byte[BUFFER_SIZE];
                 _buffer.CopyTo(d, 0);
-                Bufer = d;
+                Buffer = d;
             }
 
-            public byte[] Bufer { get; private set; }
+            public byte[] Buffer { get; private set; }
         }
     }
 }

@@ -10,18 +10,18 @@ namespace Privero.Samples
 {
     class Program
     {
-        private const int ITERETIONS = 10000;
+        private const int ITERATIONS = 10000;
         static void Main(string[] args)
         {
             Console.WriteLine("Started");
             Exec(RxQueueBehaviors.None, 100); // warminng
             Exec(RxQueueBehaviors.UseItemsPool, 100); // warminng
 
-            int warmUp = 10;
-            for (int i = 0; i < warmUp; i++)
+            int rounds = 10;
+            for (int i = 0; i < rounds; i++)
             {
-                var normal = Exec(RxQueueBehaviors.None, ITERETIONS);
-                var pooled = Exec(RxQueueBehaviors.UseItemsPool, ITERETIONS);
+                var normal = Exec(RxQueueBehaviors.None, ITERATIONS);
+                var pooled = Exec(RxQueueBehaviors.UseItemsPool, ITERATIONS);
                 Console.WriteLine("Normal = {0}, Pooled = {1}, Gap={2} ({3:P})", normal, pooled, normal - pooled, (double)normal / pooled);
             }
             System.Console.ReadKey();
@@ -30,24 +30,23 @@ namespace Privero.Samples
         private static long Exec(RxQueueBehaviors behaviors, int iterations)
         {
 
-            long result;
             GC.Collect();
             GC.WaitForPendingFinalizers();
             GC.Collect();
             Thread.Sleep(1);
             var observables = System.Environment.ProcessorCount * 6;
             var sync = new CountdownEvent(iterations * observables);
-            var _subjects = new ISubject<int>[observables];
+            var subjects = new ISubject<int>[observables];
             for (int z = 0; z < observables; z++)
             {
-                _subjects[z] = QueueSubject<int>.Create(behaviors);
-                _subjects[z].Subscribe(item => { sync.Signal(); });
+                subjects[z] = QueueSubject<int>.Create(behaviors);
+                subjects[z].Subscribe(item => { sync.Signal(); });
             }
 
             var timer = Stopwatch.StartNew();
             Parallel.For(0, iterations, (i) =>
             {
-                foreach (var subject in _subjects)
+                foreach (var subject in subjects)
                 {
                     subject.OnNext(i);
                 }
@@ -55,8 +54,7 @@ namespace Privero.Samples
 
             sync.Wait();
             timer.Stop();
-            result = timer.ElapsedMilliseconds;
-            return result;
+            return timer.ElapsedMilliseconds;
         }
     }
 }

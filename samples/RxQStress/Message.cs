@@ -8,19 +8,19 @@ namespace Privero.Samples
         static Message()
         {
             _rnd = new Random(DateTime.Now.Millisecond);
-            _buffer = new byte[500];
+            _buffer = new byte[Program.BUFFER_SIZE];
             _rnd.NextBytes(_buffer);
         }
         public Message()
         {
-            byte[] foo = new byte[500];
-            _buffer.CopyTo(foo, 0);
-            Bufer = foo;
+            byte[] buffer = new byte[Program.BUFFER_SIZE];
+            _buffer.CopyTo(buffer, 0);
+            Buffer = buffer;
         }
         private static Random _rnd;
 
         private static readonly byte[] _buffer;
 
-        public byte[] Bufer { get; set; }
+        public byte[] Buffer { get; set; }
     }
 }
