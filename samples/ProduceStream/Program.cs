@@ -53,25 +53,25 @@ namespace ProduceStream
 
 
             var observer = new Mock<IObserver<TailingProducer<Tuple<int, string>, int>>>();
-            var so = new Subject<Tuple<int, string>>();
-            var si = new Subject<int>();
-            var result = so.Profile("Tailing Input Target", null, "#FFFF0000", new[] { "Tailing" }).Track((tailing, item) => true, tailing => false, Scheduler.Immediate, PublishThresholdStrategyTuple, si.Profile("Tailing Input Items", null, "#FFFF0000", new[] { "Tailing" }));
+            var targets = new Subject<Tuple<int, string>>();
+            var items = new Subject<int>();
+            var result = targets.Profile("Tailing Input Target", null, "#FFFF0000", new[] { "Tailing" }).Track((tailing, item) => true, tailing => false, Scheduler.Immediate, PublishThresholdStrategyTuple, items.Profile("Tailing Input Items", null, "#FFFF0000", new[] { "Tailing" }));
             result.Profile("Tailing Result", null, "#FFFF0000", new[] { "Tailing" })
                 .Subscribe(observer.Object);
-            so.OnNext(new Tuple<int, string>(1, "A"));
+            targets.OnNext(new Tuple<int, string>(1, "A"));
             Thread.Sleep(1000);
-            so.OnNext(new Tuple<int, string>(2, "B"));
+            targets.OnNext(new Tuple<int, string>(2, "B"));
             Thread.Sleep(1000);
-            so.OnNext(new Tuple<int, string>(1, "A1"));
-            si.OnNext(10);
+            targets.OnNext(new Tuple<int, string>(1, "A1"));
+            items.OnNext(10);
             Thread.Sleep(1000);
-            so.OnNext(new Tuple<int, string>(3, "C"));
+            targets.OnNext(new Tuple<int, string>(3, "C"));
             Thread.Sleep(1000);
-            si.OnNext(10);
+            items.OnNext(10);
             Thread.Sleep(1000);
-            si.OnNext(11);
+            items.OnNext(11);
             Thread.Sleep(1000);
-            si.OnNext(10);
+            items.OnNext(10);
 
 
             Console.ReadKey();

@@ -42,14 +42,14 @@ namespace ReactiveQueue.UnitTests
         {
             long count1 = 0;
             long count2 = 0;
-            using (var sub = QueueSubject<int>.Create(RxQueueBehaviors.None, 1, "", 0))
+            using (var sut = QueueSubject<int>.Create(RxQueueBehaviors.None, 1, "", 0))
             {
-                sub.Subscribe(value => Interlocked.Increment(ref count1));
-                sub.Subscribe(value => Interlocked.Increment(ref count2));
+                sut.Subscribe(value => Interlocked.Increment(ref count1));
+                sut.Subscribe(value => Interlocked.Increment(ref count2));
 
                 for (var i = 0; i < 20000; i++)
-                    sub.Enqueue(i);
-                sub.WaitWhileWorking();
+                    sut.Enqueue(i);
+                sut.WaitWhileWorking();
                 Assert.AreEqual(20000, Interlocked.Read(ref count1));
                 Assert.AreEqual(20000, Interlocked.Read(ref count2));
             }
@@ -81,12 +81,12 @@ namespace ReactiveQueue.UnitTests
 
             xs.Subscribe(_ =>
             {
-                var thrd = Thread.CurrentThread;
-                queue.Enqueue(Tuple.Create(thrd.Priority, thrd.ManagedThreadId, NotificationKind.OnNext));
+                var thread = Thread.CurrentThread;
+                queue.Enqueue(Tuple.Create(thread.Priority, thread.ManagedThreadId, NotificationKind.OnNext));
             }, () =>
             {
-                var thrd = Thread.CurrentThread;
-                queue.Enqueue(Tuple.Create(thrd.Priority, thrd.ManagedThreadId, NotificationKind.OnCompleted));
+                var thread = Thread.CurrentThread;
+                queue.Enqueue(Tuple.Create(thread.Priority, thread.ManagedThreadId, NotificationKind.OnCompleted));
                 sync.Set();
             });
             var count = Environment.ProcessorCount*5;
